@@ -299,7 +299,7 @@ namespace AudioConverterLib
 
         public static Dictionary<string, List<string>> acmTags = new Dictionary<string, List<string>>();
 
-        public WinAPI_WinMM.WaveFormatEx g_wfxOut;
+        public cACM.WAVEFORMATEX g_wfxOut;
 
         private enum ACM_CALLBACKS
         {
