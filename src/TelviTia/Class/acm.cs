@@ -147,6 +147,7 @@ namespace AudioConverterLib
             public short nBlockAlign;
             public short wBitsPerSample;
             public short cbSize;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 12)]
             public byte[] xBytes;
 
 
@@ -593,7 +594,7 @@ namespace AudioConverterLib
             }
             cACM.ACM_Codecs aCM_Codecs = cACM.codecs;
             cACM.ACM_Driver driver = aCM_Codecs.drivers[aCM_Codecs.count];
-            cACM.ACM_FormatTag tag = driver.Tags[driver.TagCount];
+            ref cACM.ACM_FormatTag tag = ref driver.Tags[driver.TagCount];
             
             var oldFormats = tag.formats;
             tag.formats = new cACM.ACM_Format[tag.formatcount + 1];
@@ -610,12 +611,13 @@ namespace AudioConverterLib
                     {
                         g_Bytes = new byte[pafd.cbwfx + 1];
                         Marshal.Copy(pafd.pwfx, g_Bytes, 0, pafd.cbwfx);
+                        g_bFouned = true;
                     }
                 }
 
                 }
 
-            cACM.ACM_Format aCM_Format = tag.formats[tag.formatcount];
+            ref cACM.ACM_Format aCM_Format = ref tag.formats[tag.formatcount];
             aCM_Format.detail = pafd;
             aCM_Format.detail.szFormat = pafd.szFormat;
             g_lSize = pafd.cbwfx;
@@ -647,7 +649,7 @@ namespace AudioConverterLib
             cACM.l_udtWFX.nAvgBytesPerSec = cACM.l_udtWFX.nSamplesPerSec * cACM.l_udtWFX.nBlockAlign;
             
             Ret = cACM.acmMetrics(cACM.codecs.drivers[cACM.codecs.count].handle, Convert.ToInt16(cACM.ACM_METRICS.ACM_METRIC_MAX_SIZE_FORMAT), ref udtWFXsize);
-            IntPtr pudtWFX = Marshal.AllocHGlobal(Convert.ToInt32(udtWFXsize + 1L));
+            IntPtr pudtWFX = Marshal.AllocHGlobal(Convert.ToInt32(Math.Max(udtWFXsize, Marshal.SizeOf(cACM.l_udtWFX)) + 1L));
             Marshal.StructureToPtr<cACM.WAVEFORMATEX>(cACM.l_udtWFX, pudtWFX, false);
 
             eDCoder.cbStruct = Marshal.SizeOf(eDCoder);
