@@ -129,13 +129,13 @@ namespace AudioConverterLib
 
         public struct MMWAVEFORMATEX
         {
-            public int wFormatTag;
-            public int nChannels;
-            public long nSamplesPerSec;
-            public long nAvgBytesPerSec;
-            public int nBlockAlign;
-            public int wBitsPerSample;
-            public int cbSize;
+            public short wFormatTag;
+            public short nChannels;
+            public int nSamplesPerSec;
+            public int nAvgBytesPerSec;
+            public short nBlockAlign;
+            public short wBitsPerSample;
+            public short cbSize;
         }
 
         public struct WAVEFORMATEX
@@ -685,7 +685,7 @@ namespace AudioConverterLib
             mmwavefx.nChannels = channels;
             mmwavefx.wBitsPerSample = bitspersample;
             mmwavefx.wFormatTag = 1;
-            mmwavefx.nBlockAlign =Convert.ToInt32(mmwavefx.nChannels * (mmwavefx.wBitsPerSample / 8d));
+            mmwavefx.nBlockAlign =Convert.ToInt16(mmwavefx.nChannels * (mmwavefx.wBitsPerSample / 8d));
             mmwavefx.nAvgBytesPerSec = mmwavefx.nSamplesPerSec * mmwavefx.nBlockAlign;
             IntPtr f;
             IntPtr s;
