@@ -20,7 +20,7 @@ typedef struct
     int cbStruct, fccType, fccComp;
     short wMid, wPid;
     int vdwACM, vdwDriver, fdwSupport, cFormatTags, cFilterTags, hicon;
-    char szShortName[50], szLongName[296], szCopyright[80], szLicensing[128], szFeatures[512];
+    char szShortName[32], szLongName[128], szCopyright[80], szLicensing[128], szFeatures[512];
 } TACMDRIVERDETAILS;
 
 typedef struct
@@ -43,7 +43,7 @@ typedef struct
     void *pwfx;
     int cbwfx;
     char *pszTitle;
-    char szFormatTag[128], szFormat[128];
+    char szFormatTag[48], szFormat[128];
     char *pszName;
     int cchName, fdwEnum;
     void *pwfxEnum;

@@ -24,6 +24,8 @@ public class AcmTests
         Assert.True(cACM.ACMEnumCodecs());
 
         Assert.Equal(2, cACM.codecs.count);
+        Assert.Equal("MPEG Layer-3 Codec (msacm32 stand-in)", cACM.codecs.drivers[1].detail.Initialize().LongName);
+        Assert.Equal(cACM.codecs.drivers[1].Tags.Length, cACM.codecs.drivers[1].TagCount);
         Assert.Equal(12, cACM.acmTags["PCM"].Count);
         Assert.Contains("8000 Hz, 8 Bit, Mono", cACM.acmTags["PCM"]);
         Assert.Equal(new[] { "64 kBit/s, 44100 Hz, Stereo", "128 kBit/s, 44100 Hz, Stereo", "192 kBit/s, 44100 Hz, Stereo" }, cACM.acmTags["MPEG Layer-3"]);
@@ -60,14 +62,16 @@ public class AcmTests
         Assert.Equal(44100, BitConverter.ToInt32(cACM.g_Bytes, 4));
         Assert.Equal(128000 / 8, BitConverter.ToInt32(cACM.g_Bytes, 8));
 
-        cACM.GetWFX("MPEG Layer-3", "128 kBit/s, 48000 Hz, Stereo");
+        Assert.False(cACM.GetWFX("MPEG Layer-3", "128 kBit/s, 48000 Hz, Stereo"));
         Assert.False(cACM.g_bFouned);
     }
 
     [Fact]
-    public void SelectFormat_returns_0_when_a_format_is_chosen_and_minus_1_when_not()
+    public void SelectFormat_returns_0_and_leaves_the_chosen_format_when_one_is_chosen_and_minus_1_when_not()
     {
         Assert.Equal(0, cACM.SelectFormat(44100, 2, 16));
+        Assert.Equal(18, cACM.g_lSize);
+        Assert.Equal(8000, BitConverter.ToInt32(cACM.g_Bytes, 4));
         Assert.Equal(0, cACM.SelectFormat(0, 0, 0));
         Assert.Equal(-1, cACM.SelectFormat(44100, 5, 16));
     }

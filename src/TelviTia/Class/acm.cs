@@ -88,9 +88,9 @@ namespace AudioConverterLib
             public int cFormatTags;
             public int cFilterTags;
             public int hicon;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 50)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
             public string szShortName;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 296)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
             public string szLongName;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 80)]
             public string szCopyright;
@@ -166,7 +166,7 @@ namespace AudioConverterLib
             public IntPtr pwfx;
             public int cbwfx;
             public string pszTitle;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 48)]
             public string szFormatTag;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
             public string szFormat;
@@ -524,7 +524,7 @@ namespace AudioConverterLib
             g_bFouned = false;
 
             cACM.cbdel_acmDriverEnumCallback cbdel_acmDriverEnumCallback = new cACM.cbdel_acmDriverEnumCallback(cACM.acmDriverEnumCallback);
-            if (cACM.acmDriverEnum(cbdel_acmDriverEnumCallback, IntPtr.Zero, 0) == 0)
+            if (cACM.acmDriverEnum(cbdel_acmDriverEnumCallback, IntPtr.Zero, 0) == 0 && g_bFouned)
             {
                 return true;
             }
@@ -567,7 +567,6 @@ namespace AudioConverterLib
                 cACM.codecs.drivers[cACM.codecs.count].handle = hadl;
                 eAFTD.cbStruct = Marshal.SizeOf(eAFTD);
                 ret = acmFormatTagEnum(hadl, ref eAFTD, cbdel_acmFormatTagEnumCallback, IntPtr.Zero, 0);
-                cACM.codecs.drivers[cACM.codecs.count].TagCount = Convert.ToInt16(cACM.codecs.drivers[cACM.codecs.count].TagCount + 1);
                 acmDriverClose(hadl, 0);
             }
             cACM.codecs.count = Convert.ToInt16(cACM.codecs.count + 1);
@@ -690,7 +689,7 @@ namespace AudioConverterLib
             IntPtr f;
             IntPtr s;
             f = Marshal.AllocHGlobal(Marshal.SizeOf(mmwavefx));
-            s = Marshal.AllocHGlobal(Marshal.SizeOf(mmwavefx));
+            s = Marshal.AllocHGlobal(WFXSize);
             Marshal.StructureToPtr<cACM.MMWAVEFORMATEX>(mmwavefx, f, false);
             Marshal.StructureToPtr<cACM.MMWAVEFORMATEX>(mmwavefx, s, false);
             choose.cbStruct = Marshal.SizeOf(choose);
@@ -701,6 +700,12 @@ namespace AudioConverterLib
             choose.fdwEnum = cACM.ACM_FORMATENUMF.ACM_FORMATENUMF_CONVERT;
             choose.pszTitle = Title;
             int chooseResult = cACM.acmFormatChoose(ref choose);
+            if (chooseResult == 0)
+            {
+                g_lSize = 18 + Marshal.ReadInt16(s, 16);
+                g_Bytes = new byte[g_lSize + 1];
+                Marshal.Copy(s, g_Bytes, 0, g_lSize);
+            }
             Marshal.FreeHGlobal(f);
             Marshal.FreeHGlobal(s);
             if (chooseResult == 0) return 0; else return -1;
