@@ -503,9 +503,7 @@ namespace AudioConverterLib
         {
             get
             {
-                cACM.ACM_FORMATENUMF result = cACM.l_ACMFormat;
-                cACM.ACMFormat = result;
-                return result;
+                return cACM.l_ACMFormat;
             }
             set
             {
@@ -553,7 +551,7 @@ namespace AudioConverterLib
             cACM.TACMFORMATTAGDETAILS eAFTD;
              eAFTD = default(cACM.TACMFORMATTAGDETAILS);
              cACM.cbdel_acmFormatTagEnumCallback cbdel_acmFormatTagEnumCallback = new cACM.cbdel_acmFormatTagEnumCallback(cACM.acmFormatTagEnumCallback);
-            dd.cbStruct = System.Convert.ToInt32(dd.cbStruct+Marshal.SizeOf(dd) + 1);
+            dd.cbStruct = dd.cbStruct+Marshal.SizeOf(dd) + 1;
             ret = acmDriverDetails(haid, ref dd, 0);
             if (ret == 0)
             {
@@ -580,9 +578,7 @@ namespace AudioConverterLib
 
         public static T PtrToStructure<T>(IntPtr pointer)
         {
-            object result;
-            result = Marshal.PtrToStructure(pointer, typeof(T));
-            return (T)((object)result);
+            return (T)Marshal.PtrToStructure(pointer, typeof(T));
         }
 
                 public static int acmFormatEnumCallback(int had, ref cACM.TACMFORMATDETAILS pafd, int dwInstance, int fdwSupport)
