@@ -587,8 +587,7 @@ namespace AudioConverterLib
             {
                 return 1;
             }
-            cACM.ACM_Codecs aCM_Codecs = cACM.codecs;
-            cACM.ACM_Driver driver = aCM_Codecs.drivers[aCM_Codecs.count];
+            cACM.ACM_Driver driver = cACM.codecs.drivers[cACM.codecs.count];
             ref cACM.ACM_FormatTag tag = ref driver.Tags[driver.TagCount];
             
             var oldFormats = tag.formats;
@@ -612,12 +611,12 @@ namespace AudioConverterLib
 
                 }
 
-            ref cACM.ACM_Format aCM_Format = ref tag.formats[tag.formatcount];
-            aCM_Format.detail = pafd;
-            aCM_Format.detail.szFormat = pafd.szFormat;
+            ref cACM.ACM_Format format = ref tag.formats[tag.formatcount];
+            format.detail = pafd;
+            format.detail.szFormat = pafd.szFormat;
             g_lSize = pafd.cbwfx;
-            aCM_Format.g_Bytes = new byte[pafd.cbwfx + 1];
-            Marshal.Copy(pafd.pwfx, aCM_Format.g_Bytes, 0, pafd.cbwfx);
+            format.g_Bytes = new byte[pafd.cbwfx + 1];
+            Marshal.Copy(pafd.pwfx, format.g_Bytes, 0, pafd.cbwfx);
             tag.formatcount = Convert.ToInt16(tag.formatcount + 1);
 
             return 1;
