@@ -664,21 +664,17 @@ namespace AudioConverterLib
 
         public static int SelectFormat(int samplerate,  short channels, short bitspersample, int hwndOwner = 0, string Title = "WAV Format")
         {
-            byte[] toBytes;
-            byte[] fromBytes;
             MMWAVEFORMATEX mmwavefx;
             mmwavefx = default(MMWAVEFORMATEX);
             TACMFORMATCHOOSE choose;
             choose = default(TACMFORMATCHOOSE);
-            fromBytes = new byte[WFXSize];
-            toBytes = System.Text.Encoding.Unicode.GetBytes(Title + "\0");
             if (samplerate == 0) samplerate = 44100;
             if (channels == 0) channels = 2;
             if (bitspersample == 0) bitspersample = 16;
             mmwavefx.nSamplesPerSec = samplerate;
             mmwavefx.nChannels = channels;
             mmwavefx.wBitsPerSample = bitspersample;
-            mmwavefx.wFormatTag = 1;
+            mmwavefx.wFormatTag = Convert.ToInt16(cACM.ACM_WAVE_FORMAT.WAVE_FORMAT_PCM);
             mmwavefx.nBlockAlign =Convert.ToInt16(mmwavefx.nChannels * (mmwavefx.wBitsPerSample / 8d));
             mmwavefx.nAvgBytesPerSec = mmwavefx.nSamplesPerSec * mmwavefx.nBlockAlign;
             IntPtr f;
