@@ -693,7 +693,7 @@ namespace AudioConverterLib
             int chooseResult = cACM.acmFormatChoose(ref choose);
             if (chooseResult == 0)
             {
-                g_lSize = 18 + Marshal.ReadInt16(s, 16);
+                g_lSize = 18 + cACM.PtrToStructure<cACM.MMWAVEFORMATEX>(s).cbSize;
                 g_Bytes = new byte[g_lSize + 1];
                 Marshal.Copy(s, g_Bytes, 0, g_lSize);
             }
